@@ -77,7 +77,16 @@ namespace Obrotro.Cds.CdsController
         {
             try
             {
-                Registry.SetValue(keyName, valueName, value, kind);
+                // Mono's registry rejects RegistryValueKind.Unknown instead of inferring the kind
+                // from the value, so that kind goes through the overload that infers it.
+                if (kind == RegistryValueKind.Unknown)
+                {
+                    Registry.SetValue(keyName, valueName, value);
+                }
+                else
+                {
+                    Registry.SetValue(keyName, valueName, value, kind);
+                }
             }
             catch (Exception e)
             {
@@ -97,7 +106,7 @@ namespace Obrotro.Cds.CdsController
         /// <param name="keyName"></param>
         /// <param name="valueName"></param>
         /// <param name="defaultValue"></param>
-        public static object RegistryGetValue(string keyName, string valueName, object defaultValue)
+        public static object RegistryGetValue(string keyName, string valueName, object defaultValue = null)
         {
             try
             {

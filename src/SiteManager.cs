@@ -260,7 +260,7 @@ namespace Obrotro.Cds.CdsController
 // ReSharper disable once SuspiciousThisUsage
             _vsc.SiteManager = this;
 
-            _log = BrokerControllerLog.ForSite(vsc);
+            _log = BrokerControllerLog.ForSite(vsc.VirtualSiteId);
 
             _vsc.SchemaFeature = NoSchemaFeatures;
 
