@@ -195,14 +195,14 @@ namespace Obrotro.Cds.Broker
     }
 
     /// <summary>
-    /// Where the licensing cache lives: the registry value LicensingCacheLocation under
-    /// HKLM\Software\Obrotro\DesktopServer, else a folder under the common application data.
+    /// The licensing cache lives in Obrotro/Broker/Cache/Licensing under the folder that the
+    /// environment variable ProgramData names, else under the common application data.
     /// </summary>
     public static class LicensingDefinitions
     {
-        public static string LicensingCacheLocation =>
-            Environment.ExpandEnvironmentVariables(Settings.SettingsRegistry.GetString("LicensingCacheLocation",
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "Broker", "Cache", "Licensing")));
+        public static string LicensingCacheLocation => Path.Combine(
+            Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "Obrotro", "Broker", "Cache", "Licensing");
 
         /// <summary>Creates the folder and restricts it to the service (traced; Mono has no ACLs).</summary>
         public static void SetPermissions(string path, bool inherit)

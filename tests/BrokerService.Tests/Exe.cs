@@ -25,6 +25,9 @@ namespace Obrotro.Cds.CdsController.Tests
 
         internal string Dir { get; }
 
+        /// <summary>Environment variables of the runs.</summary>
+        internal System.Collections.Generic.Dictionary<string, string> Env { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
         internal string PathOf(string name) => Path.Combine(Dir, name);
 
         internal string Read(string name) => File.ReadAllText(PathOf(name));
@@ -53,20 +56,91 @@ namespace Obrotro.Cds.CdsController.Tests
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
+            foreach (var variable in Env)
+            {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             return start;
+        }
+
+        /// <summary>
+        /// Runs the exe under a pseudo-terminal until the trace log (trace.log) shows waitFor, then
+        /// presses Ctrl+C; returns the exit code, the console output and the log.
+        /// </summary>
+        internal (int Code, string Out, string Log) RunUntil(string waitFor, string exe, string args)
+        {
+            var start = Start("script", "-qfec \"mono " + exe + " -Run " + args + "\" /dev/null");
+            start.EnvironmentVariables["FMA_IS_CLOUD"] = "1";
+            start.EnvironmentVariables["FMA_IS_ONPREM"] = "1";
+
+            using (var process = Process.Start(start))
+            {
+                var stdout = process.StandardOutput.ReadToEndAsync();
+                WaitForLog(waitFor);
+                process.StandardInput.Write("\x03");
+                process.StandardInput.Flush();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                }
+                process.WaitForExit();
+                return (process.ExitCode, stdout.Result, Read("trace.log"));
+            }
+        }
+
+        internal void WaitForLog(string text)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!(File.Exists(PathOf("trace.log")) && Read("trace.log").Contains(text)))
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException("The log never showed: " + text + Environment.NewLine + (File.Exists(PathOf("trace.log")) ? Read("trace.log") : string.Empty));
+                }
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>
+        /// Installs the exe with a trace log, short retry periods and a two-second site service poll.
+        /// </summary>
+        internal void Install(string exe = "BrokerService.exe")
+        {
+            Run(exe, "-Quiet", "-Logfile", PathOf("trace.log"));
+            SetRegistry(@"Software\Obrotro\DesktopServer", "ControllerStartupRetryPeriodStartMaxMs", 1000);
+            SetRegistry(@"Software\Obrotro\DesktopServer", "ControllerStartupRetryPeriodLimitMs", 5000);
+            SetRegistry(@"Software\Obrotro\DesktopServer", "LeaseRefreshPollSecs", 2);
+        }
+
+        internal void SetRegistry(string key, string name, object value)
+        {
+            Directory.CreateDirectory(KeyDir(key));
+            var file = Path.Combine(KeyDir(key), "values.xml");
+            var document = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
+            document.Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
+            document.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            document.Save(file);
         }
 
         /// <summary>A value in the run's registry (HKLM), or null.</summary>
         internal string Registry(string key, string name)
         {
-            var file = Path.Combine(new[] { PathOf("registry"), "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());
-            return File.Exists(file)
-                ? XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault()
-                : null;
+            RegistryValues(key).TryGetValue(name, out var value);
+            return value;
         }
 
-        internal bool RegistryKeyExists(string key) =>
-            Directory.Exists(Path.Combine(new[] { PathOf("registry"), "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray()));
+        /// <summary>The values of a key in the run's registry (HKLM), by name.</summary>
+        internal System.Collections.Generic.Dictionary<string, string> RegistryValues(string key)
+        {
+            var file = Path.Combine(KeyDir(key), "values.xml");
+            return File.Exists(file)
+                ? XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value)
+                : new System.Collections.Generic.Dictionary<string, string>();
+        }
+
+        internal bool RegistryKeyExists(string key) => Directory.Exists(KeyDir(key));
+
+        private string KeyDir(string key) => Path.Combine(new[] { PathOf("registry"), "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
 
         public void Dispose()
         {
