@@ -64,10 +64,12 @@ namespace Obrotro.Cds.CdsController.Tests
         }
 
         /// <summary>
-        /// Runs the exe under a pseudo-terminal until the trace log (trace.log) shows waitFor, then
-        /// presses Ctrl+C; returns the exit code, the console output and the log.
+        /// Runs the exe under a pseudo-terminal until the trace log (trace.log) shows waitFor, calls
+        /// running, then presses Ctrl+C; returns the exit code, the console output and the log.
+        /// Mono's console asks the terminal for the cursor position (ESC[6n) and reads the answer
+        /// from its input, so the answer is given first; Ctrl+C waits for the program's prompt.
         /// </summary>
-        internal (int Code, string Out, string Log) RunUntil(string waitFor, string exe, string args)
+        internal (int Code, string Out, string Log) RunUntil(string waitFor, string exe, string args, Action running = null)
         {
             var start = Start("script", "-qfec \"mono " + exe + " -Run " + args + "\" /dev/null");
             start.EnvironmentVariables["FMA_IS_CLOUD"] = "1";
@@ -75,29 +77,59 @@ namespace Obrotro.Cds.CdsController.Tests
 
             using (var process = Process.Start(start))
             {
-                var stdout = process.StandardOutput.ReadToEndAsync();
-                WaitForLog(waitFor);
-                process.StandardInput.Write("\x03");
-                process.StandardInput.Flush();
-                if (!process.WaitForExit(60000))
+                var output = new System.Text.StringBuilder();
+                var reader = System.Threading.Tasks.Task.Run(() =>
                 {
-                    process.Kill();
+                    int c;
+                    while ((c = process.StandardOutput.Read()) >= 0)
+                    {
+                        lock (output)
+                        {
+                            output.Append((char)c);
+                        }
+                    }
+                });
+                Func<string> console = () => { lock (output) { return output.ToString(); } };
+                try
+                {
+                    WaitUntil(() => console().Contains("\x1b[6n"), "the console's cursor position request");
+                    process.StandardInput.Write("\x1b[1;1R");
+                    process.StandardInput.Flush();
+                    WaitForLog(waitFor);
+                    WaitUntil(() => console().Contains("Press Ctrl+C to stop it."), "the Ctrl+C prompt");
+                    System.Threading.Thread.Sleep(300);
+                    running?.Invoke();
                 }
-                process.WaitForExit();
-                return (process.ExitCode, stdout.Result, Read("trace.log"));
+                finally
+                {
+                    process.StandardInput.Write("\x03");
+                    process.StandardInput.Flush();
+                    if (!process.WaitForExit(60000))
+                    {
+                        process.Kill();
+                    }
+                    process.WaitForExit();
+                    reader.Wait();
+                }
+                return (process.ExitCode, console(), Read("trace.log"));
             }
         }
 
         internal void WaitForLog(string text)
         {
+            WaitUntil(() => File.Exists(PathOf("trace.log")) && Read("trace.log").Contains(text), "the log line: " + text);
+        }
+
+        private void WaitUntil(Func<bool> condition, string what)
+        {
             var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (!(File.Exists(PathOf("trace.log")) && Read("trace.log").Contains(text)))
+            while (!condition())
             {
                 if (DateTime.UtcNow > deadline)
                 {
-                    throw new TimeoutException("The log never showed: " + text + Environment.NewLine + (File.Exists(PathOf("trace.log")) ? Read("trace.log") : string.Empty));
+                    throw new TimeoutException("Never saw " + what + Environment.NewLine + (File.Exists(PathOf("trace.log")) ? Read("trace.log") : string.Empty));
                 }
-                System.Threading.Thread.Sleep(200);
+                System.Threading.Thread.Sleep(100);
             }
         }
 
