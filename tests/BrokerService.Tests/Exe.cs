@@ -120,7 +120,7 @@ namespace Obrotro.Cds.CdsController.Tests
             WaitUntil(() => File.Exists(PathOf("trace.log")) && Read("trace.log").Contains(text), "the log line: " + text);
         }
 
-        private void WaitUntil(Func<bool> condition, string what)
+        internal void WaitUntil(Func<bool> condition, string what)
         {
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (!condition())
@@ -144,13 +144,17 @@ namespace Obrotro.Cds.CdsController.Tests
             SetRegistry(@"Software\Obrotro\DesktopServer", "LeaseRefreshPollSecs", 2);
         }
 
+        /// <summary>Sets a value in the run's registry (HKLM); null removes it.</summary>
         internal void SetRegistry(string key, string name, object value)
         {
             Directory.CreateDirectory(KeyDir(key));
             var file = Path.Combine(KeyDir(key), "values.xml");
             var document = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
             document.Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
-            document.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            if (value != null)
+            {
+                document.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            }
             document.Save(file);
         }
 
