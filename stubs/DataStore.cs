@@ -65,37 +65,39 @@ namespace Obrotro.Fma.Sdk.Dal
     }
 
     /// <summary>
-    /// Process-wide DAL settings; each is traced when set.
+    /// Process-wide DAL settings; each is traced, through the DAL's log, when set.
     /// </summary>
     public static class DALRuntime
     {
+        private static IFmaLog _log;
         private static string _serviceName;
 
         public static string ServiceName
         {
             get { return _serviceName; }
-            set { _serviceName = value; Log.TraceMsg("DALRuntime: service name {0}", value); }
+            set { _serviceName = value; _log?.TraceMsg($"DALRuntime: service name {value}"); }
         }
 
         public static bool LogConnectivityChangeToSplunk { get; set; }
 
         public static void SetLog(IFmaLog log)
         {
+            _log = log;
         }
 
         public static void EnablePerformanceCounters(string category)
         {
-            Log.TraceMsg("DALRuntime: performance counters in category {0}", category);
+            _log?.TraceMsg($"DALRuntime: performance counters in category {category}");
         }
 
         public static void SetSlowAccessWarningThresholds(int slowMs, int slowSdkMs)
         {
-            Log.TraceMsg("DALRuntime: slow access thresholds {0} ms, SDK {1} ms", slowMs, slowSdkMs);
+            _log?.TraceMsg($"DALRuntime: slow access thresholds {slowMs} ms, SDK {slowSdkMs} ms");
         }
 
         public static void NoteServiceDisconnected()
         {
-            Log.TraceMsg("DALRuntime: service disconnected from the data store");
+            _log?.TraceMsg("DALRuntime: service disconnected from the data store");
         }
     }
 
@@ -237,6 +239,8 @@ namespace Obrotro.Cds.Controller.DAL
     public class ControllerDAL : IControllerDAL
     {
         private readonly string _store;
+
+        /// <summary>The controllers' DNS names by uid, as the last refresh found them.</summary>
         private Dictionary<Guid, string> _nameCache = new Dictionary<Guid, string>();
 
         public ControllerDAL(VSC vsc, string osType, string osVersion, Version version)
@@ -266,9 +270,6 @@ namespace Obrotro.Cds.Controller.DAL
         public Guid ControllerUid { get; }
 
         public IConnectivityAllClear ExternalAllClear { get; set; }
-
-        /// <summary>The controllers' DNS names by uid, as the last refresh found them.</summary>
-        internal IDictionary<Guid, string> NameCache => _nameCache;
 
         public void GetInterServiceSiteInfo(out Guid? siteUid, out string siteName, out Guid? zoneUid, out Guid[] preferredZones)
         {

@@ -31,29 +31,27 @@ namespace Obrotro.Fma.Sdk.Utilities.Logging
     public class LogSourceModule : IFmaLog
     {
         private readonly string _name;
-        private readonly Guid _moduleId;
         private readonly Guid? _siteId;
         private readonly string _prefix;
         private readonly bool _transaction;
 
-        public LogSourceModule(string name, string moduleId) : this(name, new Guid(moduleId), null, null, false)
+        public LogSourceModule(string name, string moduleId) : this(name, null, null, false)
         {
         }
 
-        private LogSourceModule(string name, Guid moduleId, Guid? siteId, string prefix, bool transaction)
+        private LogSourceModule(string name, Guid? siteId, string prefix, bool transaction)
         {
             _name = name;
-            _moduleId = moduleId;
             _siteId = siteId;
             _prefix = prefix;
             _transaction = transaction;
         }
 
-        public LogSourceModule WithVirtualSiteId(Guid siteId) => new LogSourceModule(_name, _moduleId, siteId, _prefix, _transaction);
+        public LogSourceModule WithVirtualSiteId(Guid siteId) => new LogSourceModule(_name, siteId, _prefix, _transaction);
 
-        public IFmaLog WithTransactionId() => new LogSourceModule(_name, _moduleId, _siteId, _prefix, true);
+        public IFmaLog WithTransactionId() => new LogSourceModule(_name, _siteId, _prefix, true);
 
-        public IFmaLog WithPrefix(string prefix) => new LogSourceModule(_name, _moduleId, _siteId, prefix, _transaction);
+        public IFmaLog WithPrefix(string prefix) => new LogSourceModule(_name, _siteId, prefix, _transaction);
 
         public void TraceMsg(string text) => Log.Write(false, Decorate(text));
 

@@ -237,21 +237,10 @@ namespace Obrotro.Fma.Sdk.ServiceCommon
 
 namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
 {
-    /// <summary>The service registry files to write.</summary>
-    public class ServiceRegistryBackend
-    {
-        internal ServiceRegistryBackend(IList<string> files)
-        {
-            Files = files;
-        }
-
-        internal IList<string> Files { get; }
-    }
-
     public static class ServiceRegistryBackendFactory
     {
-        public static ServiceRegistryBackend GetBackend() =>
-            new ServiceRegistryBackend(ServiceSettings.Instance.ServiceRegistrySettings.Select(s => s.Path).Distinct().ToList());
+        /// <summary>The service registry files to write.</summary>
+        public static IList<string> GetBackend() => ServiceSettings.Instance.ServiceRegistrySettings.Select(s => s.Path).Distinct().ToList();
     }
 
     [Serializable]
@@ -268,14 +257,14 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
     /// </summary>
     public sealed class ServiceRegistration : IDisposable
     {
-        private readonly ServiceRegistryBackend _backend;
+        private readonly IList<string> _files;
         private readonly Func<ServiceInstance[]> _instances;
         private readonly Func<IEnumerable<IVirtualSiteDescriptor>> _virtualSites;
         private readonly string _host = Environment.MachineName;
 
-        public ServiceRegistration(ServiceRegistryBackend backend, Func<ServiceInstance[]> instances, Func<IEnumerable<IVirtualSiteDescriptor>> virtualSites)
+        public ServiceRegistration(IList<string> files, Func<ServiceInstance[]> instances, Func<IEnumerable<IVirtualSiteDescriptor>> virtualSites)
         {
-            _backend = backend ?? throw new ArgumentNullException(nameof(backend));
+            _files = files ?? throw new ArgumentNullException(nameof(files));
             _instances = instances ?? throw new ArgumentNullException(nameof(instances));
             _virtualSites = virtualSites ?? throw new ArgumentNullException(nameof(virtualSites));
         }
@@ -313,7 +302,7 @@ namespace Obrotro.Fma.Sdk.ServiceCommon.ServiceRegistration
 
         private void Edit(Action<XElement> edit)
         {
-            foreach (var file in _backend.Files)
+            foreach (var file in _files)
             {
                 try
                 {
