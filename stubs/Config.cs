@@ -104,7 +104,11 @@ namespace Obrotro.Fma.Sdk.Utilities.Config
                 var template = node as XElement;
                 if (template == null)
                 {
-                    result.Add(node is XText ? null : node);
+                    // The template's comments are kept; its whitespace is left to the writer.
+                    if (!(node is XText))
+                    {
+                        result.Add(node);
+                    }
                     continue;
                 }
 
