@@ -33,36 +33,31 @@ namespace Obrotro.Fma.Sdk.SiteServices
         void ReapDeadControllers(int maxInactivitySecs);
     }
 
-    /// <summary>The lease timings, read each time they are needed.</summary>
+    /// <summary>
+    /// The lease timings, read each time they are needed. This controller holds every lease, so
+    /// only the poll period and the shutdown time matter here.
+    /// </summary>
     public class FMASiteServiceSettings
     {
         public FMASiteServiceSettings(Func<int> leasePeriodSecs, Func<int> leaseRefreshPollAfterFailoverSecs, Func<int> leaseRefreshPollSecs, Func<int> maxShutdownTimeSecs)
         {
-            LeasePeriodSecs = leasePeriodSecs;
-            LeaseRefreshPollAfterFailoverSecs = leaseRefreshPollAfterFailoverSecs;
             LeaseRefreshPollSecs = leaseRefreshPollSecs;
             MaxShutdownTimeSecs = maxShutdownTimeSecs;
         }
 
-        internal Func<int> LeasePeriodSecs { get; }
-        internal Func<int> LeaseRefreshPollAfterFailoverSecs { get; }
         internal Func<int> LeaseRefreshPollSecs { get; }
         internal Func<int> MaxShutdownTimeSecs { get; }
     }
 
-    /// <summary>The zones of the site.</summary>
+    /// <summary>
+    /// The zones of the site. This controller holds every lease whatever its zone, so the
+    /// stand-in needs none of them.
+    /// </summary>
     public class ZoneData
     {
         public ZoneData(Func<Guid> localZone, Func<Guid> primaryZone, Func<Guid, Guid> zoneForController)
         {
-            LocalZone = localZone;
-            PrimaryZone = primaryZone;
-            ZoneForController = zoneForController;
         }
-
-        internal Func<Guid> LocalZone { get; }
-        internal Func<Guid> PrimaryZone { get; }
-        internal Func<Guid, Guid> ZoneForController { get; }
     }
 
     public sealed class SiteServiceManager : ISiteServiceManager, IConnectivityAllClear, IDisposable
