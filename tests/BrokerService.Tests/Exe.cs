@@ -71,7 +71,7 @@ namespace Obrotro.Cds.CdsController.Tests
         /// </summary>
         internal (int Code, string Out, string Log) RunUntil(string waitFor, string exe, string args, Action running = null)
         {
-            var start = Start("script", "-qfec \"mono " + exe + " -Run " + args + "\" /dev/null");
+            var start = Start("script", "-qfec \"exec mono " + exe + " -Run " + args + "\" /dev/null");
             start.EnvironmentVariables["FMA_IS_CLOUD"] = "1";
             start.EnvironmentVariables["FMA_IS_ONPREM"] = "1";
 
