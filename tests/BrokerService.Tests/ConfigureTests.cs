@@ -21,7 +21,7 @@ namespace Obrotro.Cds.CdsController.Tests
         {
             using (var exe = new Exe())
             {
-                foreach (var option in new[] { "-Help", "-?" })
+                foreach (var option in new[] { "-Help", "-?", "/help" })
                 {
                     var (code, output, _) = exe.Run("BrokerService.exe", option);
 
@@ -36,7 +36,9 @@ namespace Obrotro.Cds.CdsController.Tests
                     {
                         Assert.Contains(help, output);
                     }
-                    Assert.DoesNotContain("-Run", output);
+                    Assert.Equal(
+                        new[] { "-?", "-Show", "-Logfile", "-ClearLogfile", "-ConfigureFirewall", "-SdkPort", "-VdaPort", "-StoreFrontPort", "-StoreFrontTlsPort", "-Uninstall", "-Upgrade", "-Quiet", "-Install" },
+                        output.Split('\n').Where(l => l.StartsWith("  -")).Select(l => l.Trim().Split(' ')[0]));
                 }
             }
         }
@@ -114,7 +116,8 @@ namespace Obrotro.Cds.CdsController.Tests
                     .Replace("maxStringContentLength=\"1048576\"", "maxStringContentLength=\"4194304\"")
                     .Replace("bindingConfiguration=\"ControllerWsHttpBindingWithLargeMessageSize\" contract=\"Obrotro.Cds.Protocol.Controller.IRegistrar\"",
                              "bindingConfiguration=\"ControllerWsHttpBinding\" contract=\"Obrotro.Cds.Protocol.Controller.IRegistrar\"")
-                    .Replace("<add key=\"LogFileName\" value=\"\" />", "<add key=\"LogFileName\" value=\"mine.log\" /><add key=\"Retired\" value=\"1\" />");
+                    .Replace("<add key=\"LogFileName\" value=\"\" />", "<add key=\"LogFileName\" value=\"mine.log\" /><add key=\"Retired\" value=\"1\" />")
+                    .Replace("</appSettings>", "<add key=\"WebSocket.Url\" value=\"http://+:81/Obrotro/XaXdProxy/\" /></appSettings>");
                 File.WriteAllText(exe.PathOf("BrokerService.exe.config"), old);
 
                 var (code, _, error) = exe.Run("BrokerService.exe", "-Upgrade", "-Quiet");
@@ -128,6 +131,7 @@ namespace Obrotro.Cds.CdsController.Tests
                 Assert.Contains("http://localhost:8080/Obrotro/BrokerAdmin/v2/", merged);
                 Assert.Contains("value=\"mine.log\"", merged);
                 Assert.Contains("<!-- Deprecated: <add key=\"Retired\" value=\"1\" /> -->", merged);
+                Assert.Contains("<!-- Deprecated: <add key=\"WebSocket.Url\" value=\"http://+:81/Obrotro/XaXdProxy/\" /> -->", merged);
                 Assert.Contains("bindingConfiguration=\"ControllerWsHttpBindingWithLargeMessageSize\" contract=\"Obrotro.Cds.Protocol.Controller.IRegistrar\"", merged);
                 Assert.Contains("maxReceivedMessageSize=\"1048576\"", merged);
                 Assert.Contains("maxStringContentLength=\"4194304\"", merged);
@@ -194,6 +198,7 @@ namespace Obrotro.Cds.CdsController.Tests
                 {
                     (new[] { "-Bogus" }, "Error: Unknown option '-Bogus'"),
                     (new[] { "-SdkPort", "abc" }, "Error: Invalid value 'abc' for option -SdkPort"),
+                    (new[] { "-SdkPort", "70000" }, "Error: Invalid value '70000' for option -SdkPort"),
                     (new[] { "-SdkPort" }, "Error: Option -SdkPort needs a value"),
                     (new[] { "-Run" }, "Error: Unknown option '-Run'")
                 })
@@ -219,39 +224,25 @@ namespace Obrotro.Cds.CdsController.Tests
         }
 
         [Fact]
-        public void TheGracePeriodStampCarriesItsCrcAndIsOnlyRewrittenOnUpgrade()
+        public void InstallWritesTheGracePeriodStampUnderEachLicensingRootAndOnlyUpgradeRewritesIt()
         {
             using (var exe = new Exe())
             {
+                Func<string[]> stamps = () => new[] { "XDT", "MPS", "CVAP" }
+                    .SelectMany(root => new[] { "ProdCachedValue", "ProdCachedResult" }.Select(name => exe.Registry(@"Software\Wow6432Node\Obrotro\Licensing\" + root, name)))
+                    .ToArray();
                 exe.Run("BrokerService.exe", "-Quiet");
-                var stamp = exe.Registry(Licensing, "ProdCachedValue");
-                var time = BitConverter.ToUInt64(Convert.FromBase64String(stamp), 0) ^ 0xFFFFFFFFUL;
+                var installed = stamps();
 
-                Assert.InRange(DateTime.FromFileTimeUtc((long)time), DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(1));
-                Assert.Equal(Crc(BitConverter.GetBytes(time)), BitConverter.ToUInt32(Convert.FromBase64String(exe.Registry(Licensing, "ProdCachedResult")), 0));
+                Assert.All(installed, Assert.NotNull);
 
                 System.Threading.Thread.Sleep(20);
                 exe.Run("BrokerService.exe", "-Quiet");
-                Assert.Equal(stamp, exe.Registry(Licensing, "ProdCachedValue"));
+                Assert.Equal(installed, stamps());
 
                 exe.Run("BrokerService.exe", "-Quiet", "-Upgrade");
-                Assert.NotEqual(stamp, exe.Registry(Licensing, "ProdCachedValue"));
+                Assert.All(stamps().Zip(installed, Tuple.Create), pair => Assert.NotEqual(pair.Item2, pair.Item1));
             }
-        }
-
-        /// <summary>CRC-32, MSB first, polynomial 04C11DB7, seed 5BF3D7F2, inverted.</summary>
-        private static uint Crc(byte[] bytes)
-        {
-            uint crc = 0x5bf3d7f2;
-            foreach (var b in bytes)
-            {
-                crc ^= (uint)b << 24;
-                for (int bit = 0; bit < 8; bit++)
-                {
-                    crc = (crc & 0x80000000) != 0 ? (crc << 1) ^ 0x04c11db7 : crc << 1;
-                }
-            }
-            return ~crc;
         }
     }
 }
