@@ -625,8 +625,8 @@ namespace Obrotro.Cds.CdsController
         {
             // Takes the last path segment, drops the slashes and its first character, and parses
             // the rest; for example ".../v2/" gives 2. Anything that does not parse, including a
-            // null address, gives 1.
-            if (address != null && int.TryParse(address.Segments.Last().Trim('/').Substring(1), out int version))
+            // null address or a root path, gives 1.
+            if (address != null && int.TryParse(string.Concat(address.Segments.Last().Trim('/').Skip(1)), out int version))
             {
                 return version;
             }

@@ -195,10 +195,10 @@ namespace Obrotro.Cds.CdsController
                 var selectedOptions = new SelectedOptions();
                 AddCommonOptions(options, selectedOptions);
                 AddBrokerOptions(options, selectedOptions);
-                // Container options are only registered when both environment flags are true.
+                // Container options are only registered when either environment flag is true.
                 // Otherwise -Run and the other container switches are not known to the parser at
                 // all.
-                if (FmaEnv.IsCloud && FmaEnv.IsOnPrem)
+                if (FmaEnv.IsCloud || FmaEnv.IsOnPrem)
                 {
                     AddContainerOptions(options, selectedOptions);
                 }

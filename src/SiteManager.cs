@@ -446,11 +446,11 @@ namespace Obrotro.Cds.CdsController
                         StartSiteServices();
 
                     if(State == SiteState.SiteServiceManagerStarted)
+                    {
                         // Site startup completed
                         State = SiteState.NormalOperation;
-
-                    if(State == SiteState.NormalOperation)
                         BrokerEvents.RaiseCdsEventControllerStarted();
+                    }
                 }
                 catch(Exception ex)
                 {
@@ -994,7 +994,8 @@ namespace Obrotro.Cds.CdsController
                     State = SiteState.OpEventsInitialized;
                 }
 
-                if(State == SiteState.OpEventsInitialized)
+                // Inactive with a DAL context left is a startup pass that failed before OpEventsInitialized
+                if(State == SiteState.OpEventsInitialized || State == SiteState.Inactive)
                 {
                     _vsc.DisposeSiteObject(nameof(OpEvents));
                     ControllerService.ExecuteCatchAll("DalContext.Dispose", () => _vsc.DalContext.Dispose());

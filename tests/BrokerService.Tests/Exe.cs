@@ -73,7 +73,6 @@ namespace Obrotro.Cds.CdsController.Tests
         {
             var start = Start("script", "-qfec \"exec mono " + exe + " -Run " + args + "\" /dev/null");
             start.EnvironmentVariables["FMA_IS_CLOUD"] = "1";
-            start.EnvironmentVariables["FMA_IS_ONPREM"] = "1";
 
             using (var process = Process.Start(start))
             {
