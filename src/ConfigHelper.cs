@@ -142,10 +142,10 @@ namespace Obrotro.Cds.CdsController
         private static ushort GetWcfServicePort(bool vda)
         {
             var service = Services.FirstOrDefault(s => s.IsVdaService() == vda);
-            var @default = LhcUtils.IsHaService ? DefaultHighAvailabilitySdkPort : (ushort)XmlServicesPortDefault;
+            var @default = LhcUtils.IsHaService ? DefaultHighAvailabilitySdkPort : DefaultBrokerSdkPort;
             // The cast to ushort keeps only the low 16 bits, so an address port above 65535 would
             // wrap rather than fail.
-            return service == null ? (vda ? (ushort)XmlServicesPortDefault : @default) : (ushort)service.Address().Port;
+            return service == null ? (vda ? DefaultVdaPort : @default) : (ushort)service.Address().Port;
         }
 
         public static bool IsVdaService(this ServiceElement service)
