@@ -103,8 +103,8 @@ namespace Obrotro.Cds.CdsController
             if (LhcUtils.IsHaService)
             {
                 BrokerServiceName = "ObrotroHighAvailabilityService";
-                ServiceSddl = @"D:(A;;GX;;;" + HighAvailabilityServiceSid + ")";
-                HighAvailabilityServiceUrls = new [] { new ComponentUrl((ushort)HaP2pPortNumber, HaP2pPath, false) };
+                ServiceSddl = HighAvailabilityServiceSddl;
+                HighAvailabilityServiceUrls = new [] { new ComponentUrl(HaP2pPortNumber, HaP2pPath, false) };
             }
 
             ProgramAction serviceAction = ProgramAction.RunService;
@@ -149,7 +149,7 @@ namespace Obrotro.Cds.CdsController
             return returnValue;
         }
 
-        private static void RunInContainer(Obrotro.Cds.CdsController.ControllerService service, string[] args)
+        private static void RunInContainer(ControllerService service, string[] args)
         {
             try
             {
@@ -628,15 +628,15 @@ namespace Obrotro.Cds.CdsController
         /// <summary>
         /// Writes a line to the standard output with custom colors.
         /// </summary>
-        /// <param name="temporaryForground">Color for the line.</param>
+        /// <param name="temporaryForeground">Color for the line.</param>
         /// <param name="format">String format.</param>
         /// <param name="args">Optional parameters.</param>
-        private static void WriteWarning(ConsoleColor temporaryForground, string format, params Object[] args)
+        private static void WriteWarning(ConsoleColor temporaryForeground, string format, params Object[] args)
         {
             ConsoleColor origConsoleColor = Console.ForegroundColor;
             try
             {
-                Console.ForegroundColor = temporaryForground;
+                Console.ForegroundColor = temporaryForeground;
                 Console.WriteLine(format, args);
             }
             finally
@@ -1036,7 +1036,7 @@ namespace Obrotro.Cds.CdsController
 
         #endregion
 
-        #region SelectdOptions
+        #region SelectedOptions
         private enum ProgramAction { RunService, ConfigureOnly, Failed }
 
         private sealed class SelectedOptions
