@@ -339,7 +339,7 @@ namespace Obrotro.Cds.CdsController
             options
             .Add<ushort>("VdaPort", "port", (ushort port) => selectedOptions.VdaPort = port, Strings.PIPCUsageTextVdaPort, moveAfterOption: "SdkPort")
             .Add<ushort>("StoreFrontPort", "port", (ushort port) => selectedOptions.XmlPort = port, Strings.PIPCUsageTextStoreFrontPort, moveAfterOption: "VdaPort")
-            .Add<ushort>("StoreFrontTlsPort", "port", (ushort port) => selectedOptions.XmlTlsPort = port, Strings.PIPCUsageTextStoreFrontTlslPort, moveAfterOption: "StoreFrontPort")
+            .Add<ushort>("StoreFrontTlsPort", "port", (ushort port) => selectedOptions.XmlTlsPort = port, Strings.PIPCUsageTextStoreFrontTlsPort, moveAfterOption: "StoreFrontPort")
 
             // Deprecated names for backwards compatibility
             .Add<ushort>("WiPort", "port", (ushort port) => selectedOptions.XmlPort = port)

@@ -203,9 +203,9 @@ namespace Obrotro.Cds.CdsController {
             }
         }
         
-        internal static string PIPCUsageTextStoreFrontTlslPort {
+        internal static string PIPCUsageTextStoreFrontTlsPort {
             get {
-                return ResourceManager.GetString("PIPCUsageTextStoreFrontTlslPort", resourceCulture);
+                return ResourceManager.GetString("PIPCUsageTextStoreFrontTlsPort", resourceCulture);
             }
         }
         

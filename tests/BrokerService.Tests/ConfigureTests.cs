@@ -30,7 +30,7 @@ namespace Obrotro.Cds.CdsController.Tests
                     {
                         Strings.PIPCUsageTextHeader, Strings.PIPCUsageTextHelp, Strings.PIPCUsageTextShow, Strings.PIPCUsageTextLogfile,
                         Strings.PIPCUsageTextClearLogfile, Strings.PIPCUsageTextFirewall, Strings.PIPCUsageTextSdkPort, Strings.PIPCUsageTextVdaPort,
-                        Strings.PIPCUsageTextStoreFrontPort, Strings.PIPCUsageTextStoreFrontTlslPort, Strings.PIPCUsageTextUninstall,
+                        Strings.PIPCUsageTextStoreFrontPort, Strings.PIPCUsageTextStoreFrontTlsPort, Strings.PIPCUsageTextUninstall,
                         Strings.PIPCUsageTextUpgrade, Strings.PIPCUsageTextQuiet, Strings.PIPCUsageTextInstall
                     })
                     {
