@@ -29,7 +29,7 @@ namespace Obrotro.Cds.CdsController
             FmaTransactionScope.SetTransactionIdentifier(new byte[] { 190, 190, 190 });
         }
 
-        internal static Fma.Sdk.Utilities.Logging.IFmaLog ForSite(Guid virtualSiteId, string prefix = null)
+        internal static IFmaLog ForSite(Guid virtualSiteId, string prefix = null)
         {
             // The virtual site ID is applied before the transaction ID. A prefix is added only
             // when one is given, so null leaves entries unprefixed.

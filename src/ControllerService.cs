@@ -636,7 +636,7 @@ namespace Obrotro.Cds.CdsController
 
         #endregion
 
-        #region MARE
+        #region Components
 
         protected override void Dispose(bool disposing)
         {
